@@ -266,15 +266,15 @@ namespace CompareFlatDocuments.Lib
                             lastInserted.Style == deletion.Style &&
                             allowedInsertionStyles.Contains(insertion.Style))
                         {
+                            // i indexes the copy; earlier cuts have shortened Deletions.
+                            var deletionsCut = i + 1 - (deletions.Count - Deletions.Count);
                             var block = new ChangeBlock(null);
-                            // Here i indexes the copy but Take works on the shrinking Deletions.
-                            // The two agree only before the first cut.
-                            block.Deletions.AddRange(Deletions.Take(i + 1));
+                            block.Deletions.AddRange(Deletions.Take(deletionsCut));
                             block.Insertions.AddRange(Insertions.Take(j + 1));
                             block.Type = block.UpdateType();
 
                             blocks.Add(block);
-                            Deletions.RemoveRange(0, i + 1);
+                            Deletions.RemoveRange(0, deletionsCut);
                             Insertions.RemoveRange(0, j + 1);
                             Type = UpdateType();
 

@@ -59,7 +59,7 @@ namespace CompareFlatDocuments.Lib
                         insertIndexes.Add(new Tuple<int, int>(_point, i));
                     }
                 }
-                else if (item.Text.EndsWith(".") && _options.BetweenUnmodifiedSentences)
+                else if (item.Text.TrimEnd().EndsWith(".") && _options.BetweenUnmodifiedSentences)
                 {
                     _point++;
                     insertIndexes.Add(new Tuple<int, int>(_point, i));
