@@ -78,7 +78,7 @@ namespace ParallelReader {
 				}
 			}
 
-			this.Workspace = new Workspace(constants, appDirectory: assemblyDirectory, constantsDirectory: path);
+			this.Workspace = new Workspace(constants, assemblyDirectory: assemblyDirectory, baseDirectory: path);
 			this.HttpService = new HttpService();
 
 			txtLog.Text += "version: " + GetVersion() + "\n";

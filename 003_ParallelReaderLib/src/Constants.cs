@@ -14,7 +14,7 @@ namespace ParallelReader.Lib
     {
         private static readonly Regex wordRegex = new Regex("[A-Z][a-z]+");
 
-        public static string SharedJsPath = @"dist\sync_points.js";
+        public static string SharedJsPath = Path.Combine("dist", "sync_points.js");
         public string IdentifierStyle;
         public Dictionary<string, Dictionary<string,Object>> SyncPointsProperties;
 

@@ -14,7 +14,7 @@ namespace ParallelReader.Lib.Components
         /// Set only by BindOutputs; until then CheckOutputsAreBound and Invalidate fail on the null
         /// list.
         /// </summary>
-        List<ComponentBase> _outputs; // webApp
+        protected List<ComponentBase> _outputs; // webApp
         public WebApp WebApp;
 
         public abstract string Key();
