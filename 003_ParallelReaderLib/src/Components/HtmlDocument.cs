@@ -12,42 +12,42 @@ namespace ParallelReader.Lib.Components
     /// </summary>
     public class HtmlDocument : HtmlDocumentBase
     {
-        public readonly Document Document;
-        public readonly XmlDocument XmlDocument;
-        public readonly MergedMasterXmlDiff MergedMasterXmlDiff;
+        readonly Document _document;
+        readonly XmlDocument _xmlDocument;
+        readonly MergedMasterXmlDiff _mergedMasterXmlDiff;
         List<ComponentBase> _inputs;
 
         public HtmlDocument(WebApp webApp, Document document, MergedMasterXmlDiff mergedMasterXmlDiff = null) : base(webApp)
         {
-            Document = document;
-            MergedMasterXmlDiff = mergedMasterXmlDiff;
-            if (MergedMasterXmlDiff == null)
+            _document = document;
+            _mergedMasterXmlDiff = mergedMasterXmlDiff;
+            if (_mergedMasterXmlDiff == null)
             {
-                XmlDocument = WebApp.GetXmlDocument(document);
+                _xmlDocument = WebApp.GetXmlDocument(document);
             }
-            _inputs = new List<ComponentBase> { (ComponentBase)MergedMasterXmlDiff ?? XmlDocument };
+            _inputs = new List<ComponentBase> { (ComponentBase)_mergedMasterXmlDiff ?? _xmlDocument };
             Result = new FileInfo(Source.FullName + ".html");
         }
 
-        FileInfo Source { get { return MergedMasterXmlDiff != null ? MergedMasterXmlDiff.Result : XmlDocument.Result; } }
+        FileInfo Source { get { return _mergedMasterXmlDiff != null ? _mergedMasterXmlDiff.Result : _xmlDocument.Result; } }
 
         public async override Task CreateAsync(Action<CreateHtmlProgressInfo> progress, CancellationToken cancellationToken)
         {
             ReportProgress(progress, 0.1, "converting to XML...");
-            if (MergedMasterXmlDiff != null)
+            if (_mergedMasterXmlDiff != null)
             {
-                await MergedMasterXmlDiff.CreateAsync(cancellationToken);
+                await _mergedMasterXmlDiff.CreateAsync(cancellationToken);
             }
             else
             {
-                await XmlDocument.CreateAsync(cancellationToken);
+                await _xmlDocument.CreateAsync(cancellationToken);
             }
             ReportProgress(progress, 0.9, "converting to HTML...");
             Transform(Source);
             ReportProgress(progress, 1.0, "done");
         }
 
-        protected override string Name { get { return Document.Name; } }
+        protected override string Name { get { return _document.Name; } }
 
         public override string ToString()
         {

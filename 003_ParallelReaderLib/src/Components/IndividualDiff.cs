@@ -13,7 +13,7 @@ namespace ParallelReader.Lib.Components
     /// </summary>
     public class IndividualDiff : ComponentBase
     {
-        public XmlDocument MasterXmlDocument;
+        XmlDocument _masterXmlDocument;
         public XmlDocument SecondaryXmlDocument;
         public FileInfo MasterResult;
         public FileInfo SecondaryResult;
@@ -23,13 +23,13 @@ namespace ParallelReader.Lib.Components
         public IndividualDiff(DiffHtmlDocument diffHtmlDocument, MergedMasterXmlDiff mergedMasterXmlDiff, Document document)
         {
             var webApp = diffHtmlDocument.WebApp;
-            MasterXmlDocument = webApp.GetXmlDocument(webApp.Workspace.MasterDocument);
+            _masterXmlDocument = webApp.GetXmlDocument(webApp.Workspace.MasterDocument);
             SecondaryXmlDocument = webApp.GetXmlDocument(document);
-            diffHtmlDocument._inputs = new Dictionary<string, XmlDocument> { { "master", MasterXmlDocument }, { "secondary", SecondaryXmlDocument } };
+            diffHtmlDocument._inputs = new Dictionary<string, XmlDocument> { { "master", _masterXmlDocument }, { "secondary", SecondaryXmlDocument } };
             var basePath = Path.Combine(document.PerSourceDir.FullName, webApp.Workspace.SourceDirectory.Name);
             SecondaryResult = new FileInfo(basePath + ".diff.xml");
             MasterResult = new FileInfo(basePath + ".master.diff.xml");
-            _inputs = new List<ComponentBase> { MasterXmlDocument, SecondaryXmlDocument };
+            _inputs = new List<ComponentBase> { _masterXmlDocument, SecondaryXmlDocument };
             _outputs = new List<ComponentBase> { diffHtmlDocument, mergedMasterXmlDiff };
             mergedMasterXmlDiff.Add(this);
         }
@@ -41,7 +41,7 @@ namespace ParallelReader.Lib.Components
         public async Task CreateAsync(Action<CreateHtmlProgressInfo> progress, CancellationToken cancellationToken)
         {
             ReportProgress(progress, 0.1, "converting to XML...");
-            await MasterXmlDocument.CreateAsync(cancellationToken);
+            await _masterXmlDocument.CreateAsync(cancellationToken);
             await SecondaryXmlDocument.CreateAsync(cancellationToken);
             ReportProgress(progress, 0.3, "comparing...");
             await Task.Run(() => Compare(cancellationToken), cancellationToken);
@@ -51,7 +51,7 @@ namespace ParallelReader.Lib.Components
         private void Compare(CancellationToken cancellationToken)
         {
             var master = new FlatDocument();
-            master.Tokenize(File.ReadAllText(MasterXmlDocument.Result.FullName));
+            master.Tokenize(File.ReadAllText(_masterXmlDocument.Result.FullName));
             var secondary = new FlatDocument();
             secondary.Tokenize(File.ReadAllText(SecondaryXmlDocument.Result.FullName));
             var differ = new Differ();

@@ -11,15 +11,15 @@ namespace ParallelReader.Lib.Components
     /// </summary>
     public class MergedMasterXmlDiff : ComponentBase
     {
-        public WebApp WebApp;
+        WebApp _webApp;
         public FileInfo Result;
         List<IndividualDiff> _inputs = new List<IndividualDiff>();
         string _outputs = "dummy";
 
         public MergedMasterXmlDiff(WebApp webApp)
         {
-            WebApp = webApp;
-            var workspace = WebApp.Workspace;
+            _webApp = webApp;
+            var workspace = _webApp.Workspace;
             Result = new FileInfo(Path.Combine(workspace.MasterDocument.PerSourceDir.FullName, workspace.SourceDirectory.Name + ".diff.xml"));
         }
 
@@ -33,7 +33,7 @@ namespace ParallelReader.Lib.Components
         /// </summary>
         public async Task CreateAsync(CancellationToken cancellationToken)
         {
-            var combiner = new DiffCombiner(WebApp, _inputs);
+            var combiner = new DiffCombiner(_webApp, _inputs);
             await Task.Run(() =>
             {
                 combiner.Merge();

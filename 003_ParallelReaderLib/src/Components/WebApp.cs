@@ -17,7 +17,7 @@ namespace ParallelReader.Lib.Components
     {
         public Workspace Workspace;
         public HtmlTransformation Xslt;
-        public Dictionary<string, XmlDocument> XmlDocuments = new Dictionary<string, XmlDocument>();
+        readonly Dictionary<string, XmlDocument> _xmlDocuments = new Dictionary<string, XmlDocument>();
         /// <summary>
         /// Keyed by the document's Name; the secondaries come first and the master last, as its
         /// merged diff needs every comparison.
@@ -36,10 +36,10 @@ namespace ParallelReader.Lib.Components
         /// </summary>
         public XmlDocument GetXmlDocument(Document document)
         {
-            if (!XmlDocuments.TryGetValue(document.Name, out var xmlDocument))
+            if (!_xmlDocuments.TryGetValue(document.Name, out var xmlDocument))
             {
                 xmlDocument = new XmlDocument(document);
-                XmlDocuments[document.Name] = xmlDocument;
+                _xmlDocuments[document.Name] = xmlDocument;
             }
             return xmlDocument;
         }
