@@ -230,6 +230,9 @@ namespace CompareFlatDocuments.Lib
                             blocks.Add(block);
                             Deletions.RemoveRange(0, insertionBefore);
                             Insertions.RemoveRange(0, j);
+                            // The current insertion is now the first one, so the scan goes on
+                            // from there.
+                            j = 0;
                         }
 
                         lastInserted = insertion;

@@ -52,7 +52,7 @@ namespace CompareFlatDocuments.Lib
             catch (ChangeNotFound ex)
             {
                 Console.WriteLine(ex);
-                Console.ReadLine();
+                throw;
             }
         }
 
@@ -127,8 +127,8 @@ namespace CompareFlatDocuments.Lib
             var imageLines = image.Lines;
             // The seed entry {0, 0} lets change 1 start its search at line 0.
             var lineNoForChangeNo = new Dictionary<int, int>() {{0, 0}};
-            // Counts the lines that carry the same change number, so MarkTagAsUnchanged can find
-            // the n-th token with that mark.
+            // Counts the lines that still carry the same change number, so MarkTagAsUnchanged can
+            // find the n-th token with that mark.
             int duplicity = 0;
             foreach (var line in source.Lines)
             {
@@ -175,6 +175,9 @@ namespace CompareFlatDocuments.Lib
                     if (imageLine == tagAlone)
                     {
                         MarkTagAsUnchanged(source, match.Groups[0].Value, duplicity);
+                        // The unmarked token no longer counts among the marked ones.
+                        duplicity--;
+                        break;
                     }
                     else if (!imageMatch.Success || int.Parse(imageMatch.Groups[1].Value) != changeNo)
                     {

@@ -72,8 +72,27 @@ namespace CompareFlatDocuments.Lib
                             // closing tag.
                             yield return new Token($"</{lastStyle.Style.Split(' ')[0]}>", false, false);
                         }
+                        // A document that ends inside a table closes its paragraph, cell, row and
+                        // table.
+                        if (lastTableId != 0)
+                        {
+                            if (!lastParagraphInTable.IsEmpty)
+                            {
+                                yield return new Token($"</{lastParagraphInTable.TagName}>", true, false);
+                            }
+                            if (!lastParagraphInTable.IsEmpty || lastParagraphInTable.TagName != "_")
+                            {
+                                yield return new Token("</cell>", false, false);
+                            }
+                            yield return new Token("</row>", false, false);
+                            yield return new Token("</table>", false, false);
+                        }
                         if (lastParagraphName != null)
                         {
+                            if (lastParagraphName == "poznamka_pod_carou")
+                            {
+                                yield return new Token("</footnote_text>", false, false);
+                            }
                             yield return new Token($"</{lastParagraphName}>", false, false);
                         }
                             break;
@@ -137,7 +156,7 @@ namespace CompareFlatDocuments.Lib
                                 yield return new Token("</cell>", false, false);
                             }
                         }
-                        if (lastRowId != 0 && rowId != lastRowId)
+                        if (lastRowId != 0 && (rowId != lastRowId || tableId != lastTableId))
                         {
                             if (cellId == lastCellId)
                             {
@@ -163,6 +182,10 @@ namespace CompareFlatDocuments.Lib
                                 }
                                 lastStyle = null;
                                 lastParagraphName = null;
+                            }
+                            else
+                            {
+                                yield return new Token("</table>", false, false);
                             }
 
                             yield return new Token($"<table n=\"{tableId}\">", false, false);
@@ -258,6 +281,12 @@ namespace CompareFlatDocuments.Lib
                                 token.ResetCachedString();
                             }
                             lastParagraphName = token.IsEmpty ? null : token.TagName;
+                        }
+                        else if (token.IsEmpty && token.Type == (current ? DiffType.Inserted : DiffType.Deleted))
+                        {
+                            // A deleted or inserted self-closing element carries the change number,
+                            // as its placeholder on the other side does.
+                            token.Text = $"<{token.OutputTagName}{token.Attributes}{block.ChangeAttribute(current)}/>";
                         }
 
                         yield return token;

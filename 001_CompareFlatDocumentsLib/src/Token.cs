@@ -181,7 +181,7 @@ namespace CompareFlatDocuments.Lib
                         indent = IsParagraph ? " " : (IsOpening ? "  " : "");
                     }
                     // An opening paragraph "P" with ChangeId 4 gives "\n <P change=\"4\">".
-                    _text = $"{prefix}{(TableIndent ? "   " : (FootnoteIndent ? " " : ""))}{indent}<{(IsOpening ? "" : "/")}{(IsInTable ? "Table:" : "")}{OutputTagName}{Attributes}{(ChangeId != 0 ? $" change=\"{ChangeId}\"" : "")}{(IsAmbiguousPlainTag ? AmbiguousPlainTagAttribute : "")}{(IsEmpty ? " /" : "")}>";
+                    _text = $"{prefix}{(TableIndent ? "   " : (FootnoteIndent ? " " : ""))}{indent}<{(IsOpening ? "" : "/")}{(IsInTable ? "Table:" : "")}{OutputTagName}{Attributes}{(ChangeId != 0 ? $" change=\"{ChangeId}\"" : "")}{(IsAmbiguousPlainTag && !Attributes.Contains(AmbiguousPlainTagAttribute) ? AmbiguousPlainTagAttribute : "")}{(IsEmpty ? " /" : "")}>";
                 }
                 return _text;
             }

@@ -60,14 +60,50 @@ namespace ParallelReader.Tests
             Assert.Contains(">Jedna </text>", previous);
             Assert.Contains(">Jedna </text>", current);
 
-            foreach (var text in new[] { previous, current })
-            {
-                var path = Path.GetTempFileName();
-                Differ.WriteDiff(text, path);
-                var xml = XDocument.Load(path);
-                File.Delete(path);
-                Assert.Equal("body", xml.Root.Name.LocalName);
-            }
+            AssertWrittenAsXml(previous);
+            AssertWrittenAsXml(current);
+        }
+
+        static void AssertWrittenAsXml(string text)
+        {
+            var path = Path.GetTempFileName();
+            Differ.WriteDiff(text, path);
+            var xml = XDocument.Load(path);
+            File.Delete(path);
+            Assert.Equal("body", xml.Root.Name.LocalName);
+        }
+
+        [Theory]
+        [InlineData(" <table n=\"1\">\n  <row n=\"1\">\n   <cell n=\"1\">\n <Normalni>\n  <text>{0}</text>\n </Normalni>\n   </cell>\n  </row>\n </table>")]
+        [InlineData(" <poznamka_pod_carou>\n  <text>{0}</text>\n </poznamka_pod_carou>")]
+        public void ADocumentEndingInATableOrAFootnoteIsClosed(string ending)
+        {
+            var differ = new Differ();
+            differ.Compare(Tokenize(Paragraph("Jedna.") + "\n" + string.Format(ending, "stará")),
+                Tokenize(Paragraph("Jedna.") + "\n" + string.Format(ending, "nová")));
+
+            AssertWrittenAsXml(differ.InlineDiffPrevious.Text);
+            AssertWrittenAsXml(differ.InlineDiffCurrent.Text);
+        }
+
+        [Fact]
+        public void ADeletedSelfClosingElementIsMarkedOnBothSides()
+        {
+            var differ = new Differ();
+            differ.Compare(Tokenize(" <Normalni>\n  <text>a </text>\n  <pb/>\n  <text>b c</text>\n </Normalni>"),
+                Tokenize(Paragraph("a b d")));
+
+            Assert.Contains("<pb change=\"1\" other=\"\" />", differ.InlineDiffPrevious.Text);
+            Assert.Contains("<pb change=\"1\" other=\"\" />", differ.InlineDiffCurrent.Text);
+        }
+
+        [Fact]
+        public void AnAmbiguousTagKeepsItsAttributeOnce()
+        {
+            var tag = new Token("<poznamka_pod_carou character_style=\"yes\">");
+
+            Assert.True(tag.IsAmbiguousPlainTag);
+            Assert.Equal("\n  <poznamka_pod_carou character_style=\"yes\">", tag.Text);
         }
 
         [Fact]
@@ -119,6 +155,28 @@ namespace ParallelReader.Tests
             Assert.Equal("doplneny_text", Styles(blocks[2].Deletions));
             Assert.Empty(blocks[2].Insertions);
             Assert.Equal(DiffType.Deleted, blocks[2].Type);
+        }
+
+        [Fact]
+        public void SplitAtCommonStyleChangeCutsAtEachBoundaryInTheInsertions()
+        {
+            var block = new ChangeBlock(null);
+            foreach (var style in new[] { "text", "bible_zkratka_knihy" })
+            {
+                Assert.True(block.ConsumeToken(new Token("d ") { Type = DiffType.Deleted, Style = style }));
+            }
+            foreach (var style in new[] { "text", "bible_zkratka_knihy", "text", "bible_zkratka_knihy" })
+            {
+                Assert.True(block.ConsumeToken(new Token("i ") { Type = DiffType.Inserted, Style = style }));
+            }
+
+            var blocks = block.Split().ToList();
+
+            string Styles(System.Collections.Generic.List<Token> tokens) => string.Join(",", tokens.Select(t => t.Style));
+            Assert.Equal(3, blocks.Count);
+            Assert.Equal("text|text", Styles(blocks[0].Deletions) + "|" + Styles(blocks[0].Insertions));
+            Assert.Equal("|bible_zkratka_knihy,text", Styles(blocks[1].Deletions) + "|" + Styles(blocks[1].Insertions));
+            Assert.Equal("bible_zkratka_knihy|bible_zkratka_knihy", Styles(blocks[2].Deletions) + "|" + Styles(blocks[2].Insertions));
         }
     }
 }
