@@ -28,12 +28,16 @@ namespace ParallelReader {
                .UseStartup<HttpServiceStartup>()
                .Build();
 
-            Host.RunAsync();
+            // Start returns once the host listens, and throws when it cannot, e.g. when the port
+            // is taken.
+            Host.Start();
         }
 
         public void Stop() {
             if (Host != null) {
-                Host.StopAsync();
+                // the port is free again once this returns
+                Host.StopAsync().Wait();
+                Host.Dispose();
             }
         }
     }

@@ -12,6 +12,9 @@ namespace ParallelReader {
         public IConfiguration Configuration { get; }
 
         public void Configure(IApplicationBuilder app, IHostingEnvironment env) {
+            // registered first, so it also shows the errors of the file and listing middleware
+            app.UseDeveloperExceptionPage();
+
             // an empty RequestPath maps the folder to the site root, e.g. /notes/a.txt serves
             // notes/a.txt inside the folder
             var options = new StaticFileOptions {
@@ -28,8 +31,6 @@ namespace ParallelReader {
             // uses its own provider on the same folder, so listings and files always come from one
             // root
             app.UseDirectoryBrowser(browseOptions);
-
-            app.UseDeveloperExceptionPage();
         }
     }
 }

@@ -316,6 +316,10 @@ namespace ParallelReader {
 			string name = Workspace.AllCommonPoints[index];
 			var lbItem = lstDocuments.SelectedItem as Controls.ListBoxItem;
 			var doc = lbItem.Tag as Document;
+			// Showing a document's points sets the boxes from code, which changes nothing.
+			if (chk.IsChecked.GetValueOrDefault() == doc.SyncPoints.Contains(name)) {
+				return;
+			}
 			if (chk.IsChecked.GetValueOrDefault()) {
 				doc.SyncPoints.Add(name);
 			} else {

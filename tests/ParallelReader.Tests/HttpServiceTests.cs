@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -65,6 +67,45 @@ namespace ParallelReader.Tests
                 }
             }
             Assert.True(stopped);
+        }
+
+        [Fact]
+        public async Task ServingAnotherFolderReplacesTheFirst()
+        {
+            using var first = new Folder();
+            using var second = new Folder();
+            File.WriteAllText(Path.Combine(second.Directory.FullName, "Druhy.html"), "druhá");
+            using var client = new HttpClient();
+            var service = new HttpService();
+
+            service.ServeFiles(first.Directory.FullName);
+            try
+            {
+                service.ServeFiles(second.Directory.FullName);
+                Assert.Equal("druhá", await (await Get(client, "Druhy.html")).Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServeFilesFailsWhenThePortIsTaken()
+        {
+            using var folder = new Folder();
+            var listener = new TcpListener(IPAddress.Loopback, 5000);
+            listener.Start();
+            var service = new HttpService();
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => service.ServeFiles(folder.Directory.FullName));
+            }
+            finally
+            {
+                service.Stop();
+                listener.Stop();
+            }
         }
     }
 }
