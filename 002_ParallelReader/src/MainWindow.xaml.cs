@@ -142,7 +142,12 @@ namespace ParallelReader {
 			txtLog.Text += Workspace.WebAppURL + "\n";
 
 			// Every newly chosen folder has its web app directory served again.
-			HttpService.ServeFiles(Workspace.WebAppDirectory.ToString());
+			try {
+				HttpService.ServeFiles(Workspace.WebAppDirectory.ToString());
+			} catch (Exception ex) {
+				// e.g. the port is taken; the folder can still be aligned
+				System.Windows.MessageBox.Show(ex.Message, "HttpService.ServeFiles: " + ex.Source);
+			}
 		}
 
 		string GetFolderPath() {
