@@ -141,14 +141,14 @@ namespace ParallelReader.Lib
                         else if (masterStyle == secondaryStyle)
                         {
                             // the same style
-                            if (secondary.StartsWith(master))
+                            if (secondary.StartsWith(master, StringComparison.Ordinal))
                             {
                                 mergedSpans.AddLast(masterSpan);
                                 // The secondary is longer: keep the master span and push back the
                                 // unmatched tail, e.g. master "ab", secondary "abcd" leaves "cd".
                                 secondarySpans.AddFirst((secondaryStyle, secondary.Substring(master.Length)));
                             }
-                            else if (master.StartsWith(secondary))
+                            else if (master.StartsWith(secondary, StringComparison.Ordinal))
                             {
                                 mergedSpans.AddLast(secondarySpan);
                                 masterSpans.AddFirst((masterStyle, master.Substring(secondary.Length)));
@@ -173,6 +173,17 @@ namespace ParallelReader.Lib
                             throw new Exception($"{secondaryStyle}: {secondary}");
                         }
                     }
+                }
+                // A master list that ends with another span than an identifier leaves the
+                // secondary's trailing identifier behind.
+                foreach (var (secondaryStyle, secondary) in secondarySpans)
+                {
+                    if (secondaryStyle != identifierClass)
+                    {
+                        // there are more spans in secondaryParagraph
+                        throw new Exception($"{secondaryStyle}: {secondary}");
+                    }
+                    mergedSpans.AddLast((identifierClass, secondaryAbbreviation + ":" + secondary));
                 }
                 masterSpans = mergedSpans;
             }

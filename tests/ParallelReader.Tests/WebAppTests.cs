@@ -52,8 +52,10 @@ namespace ParallelReader.Tests
             var treti = Read(workspace, "treti", "Zdroj.diff.xml.html");
             Assert.Matches("data-change=\"\\d+\"[^>]*>kniha.</span>", treti);
             var master = Read(workspace, "hlavni", "Zdroj.diff.xml.html");
-            Assert.Matches("<span class=\"identifikator\">druhy:\\d+</span>", master);
-            Assert.Matches("<span class=\"identifikator\">treti:\\d+</span>", master);
+            // Every anchor of a version has its counterpart in the master, the last one included.
+            string Anchors(string html, string prefix) => string.Join(",", Regex.Matches(html, "<span class=\"identifikator\">" + prefix + "(\\d+)</span>").Select(m => m.Groups[1].Value));
+            Assert.Equal(Anchors(druhy, ""), Anchors(master, "druhy:"));
+            Assert.Equal(Anchors(treti, ""), Anchors(master, "treti:"));
             Assert.StartsWith("<div><p class=\"Normalni\">", master);
         }
 
@@ -92,6 +94,20 @@ namespace ParallelReader.Tests
             var workspace = folder.Choose("hlavni\t\tH", "druhy\thranice vět\tD");
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Align(workspace, null, cancelled.Token));
             Assert.False(File.Exists(page));
+        }
+
+        [Fact]
+        public void AComparedVersionsHtmlTakesBothXmlDocumentsAsInputs()
+        {
+            using var folder = new Folder();
+            folder.Docx("hlavni", P(R("Jedna věta.")));
+            folder.Docx("druhy", P(R("Jedna nová věta.")));
+            var workspace = folder.Choose("hlavni\t\tH", "druhy\thranice vět\tD");
+            var webApp = new WebApp(workspace);
+
+            var html = new DiffHtmlDocument(webApp, new MergedMasterXmlDiff(webApp), workspace.Documents["druhy"]);
+
+            Assert.Equal(new[] { webApp.GetXmlDocument(workspace.MasterDocument), webApp.GetXmlDocument(workspace.Documents["druhy"]) }, html.Inputs());
         }
 
         [Fact]

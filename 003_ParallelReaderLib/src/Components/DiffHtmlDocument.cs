@@ -9,7 +9,7 @@ namespace ParallelReader.Lib.Components
 {
     public class DiffHtmlDocument : HtmlDocumentBase
     {
-        public Dictionary<string, XmlDocument> _inputs;
+        internal Dictionary<string, ComponentBase> _inputs;
         public readonly IndividualDiff IndividualDiff;
         /// <summary>
         /// Runs the diff first; the HTML step reports from 0.9, so the diff is expected to report

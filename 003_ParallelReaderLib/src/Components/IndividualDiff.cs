@@ -25,7 +25,7 @@ namespace ParallelReader.Lib.Components
             var webApp = diffHtmlDocument.WebApp;
             _masterXmlDocument = webApp.GetXmlDocument(webApp.Workspace.MasterDocument);
             SecondaryXmlDocument = webApp.GetXmlDocument(document);
-            diffHtmlDocument._inputs = new Dictionary<string, XmlDocument> { { "master", _masterXmlDocument }, { "secondary", SecondaryXmlDocument } };
+            diffHtmlDocument._inputs = new Dictionary<string, ComponentBase> { { "master", _masterXmlDocument }, { "secondary", SecondaryXmlDocument } };
             var basePath = Path.Combine(document.PerSourceDir.FullName, webApp.Workspace.SourceDirectory.Name);
             SecondaryResult = new FileInfo(basePath + ".diff.xml");
             MasterResult = new FileInfo(basePath + ".master.diff.xml");
