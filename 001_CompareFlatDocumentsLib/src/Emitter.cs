@@ -167,7 +167,7 @@ namespace CompareFlatDocuments.Lib
                             lastStyle = null;
                         }
                         // Entering a table from body text first closes any open style span and
-                        // paragraph.
+                        // paragraph; entering it straight from another table closes that table.
                         if (tableId != lastTableId)
                         {
                             if (lastTableId == 0)
