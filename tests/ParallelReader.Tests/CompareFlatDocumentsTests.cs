@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -131,22 +132,31 @@ namespace ParallelReader.Tests
                 new Differ().Compare(Tokenize(Paragraph("a b")), Tokenize(Paragraph("a c")), null, cancelled.Token));
         }
 
-        [Fact]
-        public void SplitAtInsertedStyleCutsTwiceAndKeepsTheLastDeletion()
+        /// <summary>
+        /// One block of deletions followed by insertions, one token per given style, split.
+        /// </summary>
+        static List<ChangeBlock> Split(string[] deletedStyles, string[] insertedStyles)
         {
             var block = new ChangeBlock(null);
-            foreach (var style in new[] { "bible_cislo_verse", "doplneny_text", "bible_cislo_verse", "doplneny_text" })
+            foreach (var style in deletedStyles)
             {
                 Assert.True(block.ConsumeToken(new Token("d ") { Type = DiffType.Deleted, Style = style }));
             }
-            foreach (var style in new[] { "bible_cislo_verse", "text", "bible_cislo_verse", "text" })
+            foreach (var style in insertedStyles)
             {
                 Assert.True(block.ConsumeToken(new Token("i ") { Type = DiffType.Inserted, Style = style }));
             }
+            return block.Split().ToList();
+        }
 
-            var blocks = block.Split().ToList();
+        static string Styles(List<Token> tokens) => string.Join(",", tokens.Select(t => t.Style));
 
-            string Styles(System.Collections.Generic.List<Token> tokens) => string.Join(",", tokens.Select(t => t.Style));
+        [Fact]
+        public void SplitAtInsertedStyleCutsTwiceAndKeepsTheLastDeletion()
+        {
+            var blocks = Split(new[] { "bible_cislo_verse", "doplneny_text", "bible_cislo_verse", "doplneny_text" },
+                new[] { "bible_cislo_verse", "text", "bible_cislo_verse", "text" });
+
             Assert.Equal(3, blocks.Count);
             Assert.Equal("bible_cislo_verse", Styles(blocks[0].Deletions));
             Assert.Equal("bible_cislo_verse,text", Styles(blocks[0].Insertions));
@@ -160,19 +170,9 @@ namespace ParallelReader.Tests
         [Fact]
         public void SplitAtCommonStyleChangeCutsAtEachBoundaryInTheInsertions()
         {
-            var block = new ChangeBlock(null);
-            foreach (var style in new[] { "text", "bible_zkratka_knihy" })
-            {
-                Assert.True(block.ConsumeToken(new Token("d ") { Type = DiffType.Deleted, Style = style }));
-            }
-            foreach (var style in new[] { "text", "bible_zkratka_knihy", "text", "bible_zkratka_knihy" })
-            {
-                Assert.True(block.ConsumeToken(new Token("i ") { Type = DiffType.Inserted, Style = style }));
-            }
+            var blocks = Split(new[] { "text", "bible_zkratka_knihy" },
+                new[] { "text", "bible_zkratka_knihy", "text", "bible_zkratka_knihy" });
 
-            var blocks = block.Split().ToList();
-
-            string Styles(System.Collections.Generic.List<Token> tokens) => string.Join(",", tokens.Select(t => t.Style));
             Assert.Equal(3, blocks.Count);
             Assert.Equal("text|text", Styles(blocks[0].Deletions) + "|" + Styles(blocks[0].Insertions));
             Assert.Equal("|bible_zkratka_knihy,text", Styles(blocks[1].Deletions) + "|" + Styles(blocks[1].Insertions));
