@@ -35,7 +35,7 @@ namespace ParallelReader.Tests
             {
                 directory = directory.Parent;
             }
-            return Path.Combine(directory.FullName, "002_ParallelReader");
+            return Path.Combine(directory.FullName, "ParallelReader");
         }
 
         public static string R(string text, string style = null)
