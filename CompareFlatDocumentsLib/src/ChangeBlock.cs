@@ -217,18 +217,18 @@ namespace CompareFlatDocuments.Lib
                         {
                             // Example: with 5 deletions originally and 2 already cut off, i = 3
                             // maps to index 1 in Deletions.
-                            var existingDeletions = deletions.Count - Deletions.Count;
-                            var insertionBefore = i - existingDeletions;
+                            var cutDeletions = deletions.Count - Deletions.Count;
+                            var deletionsBefore = i - cutDeletions;
 
                             // A fragment built with no previous block starts with Id 0;
                             // SplitHeterogenousBlocks renumbers it and relinks it afterwards.
                             var block = new ChangeBlock(null);
-                            block.Deletions.AddRange(Deletions.Take(insertionBefore));
+                            block.Deletions.AddRange(Deletions.Take(deletionsBefore));
                             block.Insertions.AddRange(Insertions.Take(j));
                             block.Type = block.UpdateType();
 
                             blocks.Add(block);
-                            Deletions.RemoveRange(0, insertionBefore);
+                            Deletions.RemoveRange(0, deletionsBefore);
                             Insertions.RemoveRange(0, j);
                             // The current insertion is now the first one, so the scan goes on
                             // from there.

@@ -129,7 +129,7 @@ namespace CompareFlatDocuments.Lib
             var lineNoForChangeNo = new Dictionary<int, int>() {{0, 0}};
             // Counts the lines that still carry the same change number, so MarkTagAsUnchanged can
             // find the n-th token with that mark.
-            int duplicity = 0;
+            int occurrence = 0;
             foreach (var line in source.Lines)
             {
                 var match = _changeNumberRegex.Match(line);
@@ -144,7 +144,7 @@ namespace CompareFlatDocuments.Lib
                 if (!lineNoForChangeNo.TryGetValue(changeNo, out imageLineNo))
                 {
                     
-                    duplicity = 0;
+                    occurrence = 0;
                     try
                     {
                         imageLineNo = lineNoForChangeNo[changeNo - 1];
@@ -174,9 +174,9 @@ namespace CompareFlatDocuments.Lib
 
                     if (imageLine == tagAlone)
                     {
-                        MarkTagAsUnchanged(source, match.Groups[0].Value, duplicity);
+                        MarkTagAsUnchanged(source, match.Groups[0].Value, occurrence);
                         // The unmarked token no longer counts among the marked ones.
-                        duplicity--;
+                        occurrence--;
                         break;
                     }
                     else if (!imageMatch.Success || int.Parse(imageMatch.Groups[1].Value) != changeNo)
@@ -184,27 +184,27 @@ namespace CompareFlatDocuments.Lib
                         break;
                     }
                 }
-                duplicity++;
+                occurrence++;
             }
         }
 
         /// <summary>
-        /// Removes the mark from the tagId-th token (counted from 0) that contains it. The search
-        /// repeats from the start for every call.
+        /// Removes the mark from the occurrence-th token (counted from 0) that contains it. The
+        /// search repeats from the start for every call.
         /// </summary>
-        private void MarkTagAsUnchanged(FlatDocument source, string change, int tagId)
+        private void MarkTagAsUnchanged(FlatDocument source, string change, int occurrence)
         {
             var tokens = source.Tokens;
             for (var i = 0; i < tokens.Count; i++)
             {
                 if (tokens[i].Text.Contains(change))
                 {
-                    if (tagId == 0)
+                    if (occurrence == 0)
                     {
                         tokens[i].Text = tokens[i].Text.Replace(change, "");
                         break;
                     }
-                    tagId--;
+                    occurrence--;
                 }
 
             }

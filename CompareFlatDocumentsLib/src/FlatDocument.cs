@@ -32,14 +32,14 @@ namespace CompareFlatDocuments.Lib
         {
             // The preserve attribute is removed here so that tag tokens compare equal either way.
             // FormatLine adds it back where spacing needs it.
-            var txt1 = text.Trim().Replace("\r\n", "\n").Replace(" xml:space=\"preserve\"", "");
+            var normalizedText = text.Trim().Replace("\r\n", "\n").Replace(" xml:space=\"preserve\"", "");
             // With no body element the match fails, the text is empty and no tokens result.
-            var txt2 = _contentRegex.Match(txt1).Groups[1].Value;
+            var bodyText = _contentRegex.Match(normalizedText).Groups[1].Value;
             // Tables are flattened before tokenizing, so every table token is already a single tag
             // naming its table, row and cell.
-            var txt3 = _tableRegex.Replace(txt2, table => ConvertTable(table)).Trim();
+            var flatText = _tableRegex.Replace(bodyText, table => ConvertTable(table)).Trim();
 
-            var tokens = new List<Token>(_tokenRegex.Matches(txt3).Cast<Match>().Select(m => new Token(m.Value)));
+            var tokens = new List<Token>(_tokenRegex.Matches(flatText).Cast<Match>().Select(m => new Token(m.Value)));
             // This runs before AssignIds, because AssignIds relies on the table ids that
             // SeparateIdsAndStyles reads out of the markers.
             Tokens = new List<Token>(SeparateIdsAndStyles(tokens));
@@ -66,9 +66,9 @@ namespace CompareFlatDocuments.Lib
         {
             var rowId = int.Parse(row.Groups[1].Value);
             // Pozor na pořadí obou operací!!
-            var r2 = _emptyCellRegex.Replace(row.Groups[2].Value, cell => ConvertCell(tableId, rowId, cell));
-            var r3 = _cellRegex.Replace(r2, cell => ConvertCell(tableId, rowId, cell));
-            return r3;
+            var emptyCellsConverted = _emptyCellRegex.Replace(row.Groups[2].Value, cell => ConvertCell(tableId, rowId, cell));
+            var cellsConverted = _cellRegex.Replace(emptyCellsConverted, cell => ConvertCell(tableId, rowId, cell));
+            return cellsConverted;
         }
 
         private static string ConvertCell(int tableId, int rowId, Match cell)
@@ -82,9 +82,9 @@ namespace CompareFlatDocuments.Lib
                 return $"<Table{tableId}Row{rowId}Cell{cellId} />";
             }
             // Pozor na pořadí obou operací!!
-            var c2 = _emptyParagraphRegex.Replace(cell.Groups[2].Value, paragraph => ConvertParagraphInTableCell(tableId, rowId, cellId, paragraph));
-            var c2b = _paragraphRegex.Replace(c2, paragraph => ConvertParagraphInTableCell(tableId, rowId, cellId, paragraph));
-            return c2b;
+            var emptyParagraphsConverted = _emptyParagraphRegex.Replace(cell.Groups[2].Value, paragraph => ConvertParagraphInTableCell(tableId, rowId, cellId, paragraph));
+            var paragraphsConverted = _paragraphRegex.Replace(emptyParagraphsConverted, paragraph => ConvertParagraphInTableCell(tableId, rowId, cellId, paragraph));
+            return paragraphsConverted;
         }
 
         private static string ConvertParagraphInTableCell(int tableId, int rowId, int cellId, Match paragraph)
@@ -279,8 +279,7 @@ namespace CompareFlatDocuments.Lib
                 var space = (text.Contains("> ") || text.Contains(" <"));
                 if (space)
                 {
-                    var space2 = space ? " xml:space=\"preserve\"" : "";
-                    return ReplaceFirstOccurrence(line, ">", space2 + ">");
+                    return ReplaceFirstOccurrence(line, ">", " xml:space=\"preserve\">");
                 }
             }
 

@@ -98,7 +98,7 @@ namespace CompareFlatDocuments.Lib
 
         private static List<Tuple<int, int>> MarkTokensWithFinalPunctuation(List<Token> modifications)
         {
-            var indexes2 = new List<Tuple<int, int>>();
+            var indexes = new List<Tuple<int, int>>();
             for (var i = 0; i < modifications.Count; i++)
             {
                 var token = modifications[i];
@@ -106,11 +106,11 @@ namespace CompareFlatDocuments.Lib
                 if (token.Text.TrimEnd().EndsWith(".") || token.Text.TrimEnd().EndsWith(".“"))
                 {
                     // The 0 is never used; the shared point number replaces it.
-                    indexes2.Add(new Tuple<int, int>(0, i));
+                    indexes.Add(new Tuple<int, int>(0, i));
                 }
             }
 
-            return indexes2;
+            return indexes;
         }
 
         private static void InsertSyncPoints(List<Tuple<int, int>> pointIndexes, List<Token> tokens, bool alreadyReversed = false, int? point = null)

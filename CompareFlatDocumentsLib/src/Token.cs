@@ -164,7 +164,6 @@ namespace CompareFlatDocuments.Lib
                 // after the first read needs ResetCachedString.
                 if (_text == null && IsTag)
                 {
-                    _tableTags.IndexOf(OutputTagName);
                     var prefix = IsOpening || IsParagraph || IsTableTag || IsFootnoteTag ? "\n" : "";
                     string indent;
                     if (IsTableTag)
