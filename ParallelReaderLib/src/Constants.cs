@@ -21,7 +21,7 @@ namespace ParallelReader.Lib
         public Constants(string baseDirectory)
         {
             var created = new Dictionary<string,Object>();
-            string originalJsCommonParagraphs = File.ReadAllText(Path.Combine(baseDirectory, SharedJsPath)).Replace("\r\n", "\n");
+            string sharedJs = File.ReadAllText(Path.Combine(baseDirectory, SharedJsPath)).Replace("\r\n", "\n");
             // Fields are read in reflection order; a later constant may refer to an earlier one by
             // name, so each parsed value is kept in created and substituted as JSON text before
             // the later one is parsed.
@@ -29,7 +29,7 @@ namespace ParallelReader.Lib
             {
                 var name = GetUpperCaseName(field.Name);
                 Regex re = new Regex(name + " = (.*?);", RegexOptions.Singleline);
-                string rawValue = re.Match(originalJsCommonParagraphs).Groups[1].Value;
+                string rawValue = re.Match(sharedJs).Groups[1].Value;
                 foreach (var de in created)
                 {
                     rawValue = rawValue.Replace(de.Key, JsonSerializer.Serialize(de.Value, de.Value.GetType()));

@@ -27,23 +27,23 @@ namespace ParallelReader.Lib
 
         internal void Merge()
         {
-            var masterParagraphs = new List<string>();
+            var masterResults = new List<string>();
             foreach (var diff in Secondaries)
             {
-                masterParagraphs.Add(File.ReadAllText(diff.MasterResult.FullName));
+                masterResults.Add(File.ReadAllText(diff.MasterResult.FullName));
             }
             Paragraphs = new List<(string, LinkedList<(string, string)>)>();
             var origParagraphs = new List<MatchCollection>();
-            foreach (var paragraphTuple in masterParagraphs)
+            foreach (var masterResult in masterResults)
             {
-                origParagraphs.Add(_paragraphsRegex.Matches(paragraphTuple));
+                origParagraphs.Add(_paragraphsRegex.Matches(masterResult));
             }
             // Paragraphs are paired by index, so every master result must hold at least as many
             // paragraphs as the first one or the indexer throws.
             for (int i = 0; i < origParagraphs[0].Count; i++)
             {
                 var tagName = origParagraphs[0][i].Groups["name"].Value;
-                var contentTuple = Enumerable.Range(0, masterParagraphs.Count).Select(s => origParagraphs[s][i].Groups["contents"].Value.Replace("¶", "")).ToList();
+                var contentTuple = Enumerable.Range(0, masterResults.Count).Select(s => origParagraphs[s][i].Groups["contents"].Value.Replace("¶", "")).ToList();
                 Paragraphs.Add((tagName, MergeParagraph(contentTuple)));
             }
         }

@@ -62,15 +62,15 @@ namespace ParallelReader.Lib
         {
             get
             {
-                var intNumbers = new List<string>();
+                var numbers = new List<string>();
                 foreach (KeyValuePair<string, Dictionary<string, Object>> kv in Constants.SyncPointsProperties)
                 {
                     if (SyncPoints.Contains(kv.Key))
                     {
-                        intNumbers.Add(kv.Value["number"].ToString());
+                        numbers.Add(kv.Value["number"].ToString());
                     }
                 }
-                return string.Join(", ", intNumbers);
+                return string.Join(", ", numbers);
             }
         }
 

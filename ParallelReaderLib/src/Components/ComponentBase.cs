@@ -67,15 +67,15 @@ namespace ParallelReader.Lib.Components
         {
             var type = this.GetType();
             object fieldValue = type.GetField(fieldName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
-            if (fieldValue is IEnumerable<ComponentBase>)
+            if (fieldValue is IEnumerable<ComponentBase> components)
             {
-                return (IEnumerable<ComponentBase>)fieldValue;
+                return components;
             }
-            if (fieldValue is IDictionary<string, ComponentBase>)
+            if (fieldValue is IDictionary<string, ComponentBase> componentsByName)
             {
-                return ((IDictionary<string, ComponentBase>)fieldValue).Values;
+                return componentsByName.Values;
             }
-            if (fieldValue is string && (string)fieldValue == "dummy")
+            if (fieldValue is "dummy")
             {
                 return new ComponentBase[0];
             }
