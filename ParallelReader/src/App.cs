@@ -35,8 +35,8 @@ namespace ParallelReader {
         static void UnhandledExceptionTrapper(object sender, UnhandledExceptionEventArgs e) {
             // ExceptionObject is typed as object, so anything that is not an Exception is logged
             // by its text instead
-            if (e.ExceptionObject is Exception) {
-                Log.Fatal((Exception)e.ExceptionObject, "unhandled exception (1)");
+            if (e.ExceptionObject is Exception exception) {
+                Log.Fatal(exception, "unhandled exception (1)");
             } else {
                 Log.Fatal("unhandled exception (2): {A}", e.ExceptionObject.ToString());
             }

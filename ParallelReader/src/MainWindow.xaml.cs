@@ -235,8 +235,7 @@ namespace ParallelReader {
 				chkDocumentUsed.IsChecked = enabled;
 				chkDocumentUsed.Tag = null;
 			} else if (sender is bool boolValue) {
-				var b = (bool)sender;
-				enabled = b;
+				enabled = boolValue;
 				shouldPersistChange = true;
 				chkDocumentUsed.Tag = "by_code";
 				chkDocumentUsed.IsChecked = enabled;
@@ -537,8 +536,7 @@ namespace ParallelReader {
 			txtLog.Height = grid.ActualHeight;
 			LogCanvas.Visibility = Visibility.Hidden;
 
-			var downloads = Workspace.OutputBaseDirectory;
-			txtLog.Text += $"{downloads}\n";
+			txtLog.Text += $"{Workspace.OutputBaseDirectory}\n";
 		}
 
 		void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
